@@ -461,8 +461,8 @@ namespace DryPits
             int custom = 0;
             foreach (Binding value in bindings.Values)
             {
-                FloodPage page = Grid.Page(value.Zx, value.Zz);
-                if (page != null && page.Custom)
+                FloodPage zonePage = Grid.Page(value.Zx, value.Zz);
+                if (zonePage != null && zonePage.Custom)
                     custom++;
             }
             lines.Add("Dry Pits 0.3.0: enabled=" + Plugin.Enabled.Value +
@@ -781,6 +781,8 @@ namespace DryPits
     {
         internal const int Size = 65;
         internal const int Count = Size * Size;
+        internal const int Stride = Size; // samples in a row
+        internal const int Span = Size - 1; // samples (metres) a zone covers; the last one is the next zone's
 
         internal readonly int Zx;
         internal readonly int Zz;

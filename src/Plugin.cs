@@ -51,7 +51,7 @@ namespace DryPits
 		void OnDestroy()
 		{
 			// Removes only this plugin's patches.
-			harmony?.UnpatchSelf();
+			harmony?.UnpatchAll(harmony.Id);
 		}
 
 		internal static void Log(string message)
