@@ -17,7 +17,7 @@ namespace DryPits.Example
 			Vector3 pit = new Vector3(13f, 26f, 0f);
 			TerrainComp.Level(10, -3, 16, 3, 25f);
 			Host.Frames(10);
-			Console.WriteLine("pit dug at 10..16, -3..3: liquid level " + Floating.GetLiquidLevel(pit).ToString("F2"));
+			Console.WriteLine("pit dug at 10..16, -3..3: liquid level " + Level(pit));
 
 			// A channel from the sea to the pit, 3 m below sea level.
 			TerrainComp.Level(-8, 0, 9, 0, 27f);
@@ -25,8 +25,15 @@ namespace DryPits.Example
 			{
 				Host.Frames(10);
 				if (second % 3 == 0)
-					Console.WriteLine("channel open " + second + " s: liquid level in the pit " + Floating.GetLiquidLevel(pit).ToString("F2"));
+					Console.WriteLine("channel open " + second + " s: liquid level in the pit " + Level(pit));
 			}
+		}
+
+		// The liquid level that the game sees; far below everything means dry.
+		static string Level(Vector3 point)
+		{
+			float level = Floating.GetLiquidLevel(point);
+			return level <= -10000f ? "dry" : level.ToString("F2");
 		}
 	}
 }

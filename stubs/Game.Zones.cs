@@ -69,7 +69,7 @@ public sealed class ZoneSystem
 	}
 
 	// (host) The zone's root with its heightmap and water, then its network objects, then its ground.
-	public void LoadZone(Vector2s zone)
+	public GameObject LoadZone(Vector2s zone)
 	{
 		GameObject root = new GameObject("Zone " + zone.x + "," + zone.y);
 		root.transform.localPosition = new Vector3(zone.x * 64f, 0f, zone.y * 64f);
@@ -90,6 +90,7 @@ public sealed class ZoneSystem
 		zones[zone] = heightmap;
 		ZNetScene.instance?.CreateObjects();
 		heightmap.Generate();
+		return root;
 	}
 
 	// (host) The zone's network objects go first, then its root.

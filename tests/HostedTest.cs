@@ -36,10 +36,24 @@ namespace DryPits.Tests
 			scene = Host.StartWorld(Host.Coast, startingGlobalKeys);
 		}
 
-		protected void Load(int zx, int zz)
+		protected GameObject Load(int zx, int zz)
 		{
 			zones.Add(new Vector2s(zx, zz));
-			ZoneSystem.instance.LoadZone(new Vector2s(zx, zz));
+			return ZoneSystem.instance.LoadZone(new Vector2s(zx, zz));
+		}
+
+		// The zone's water surface, as the game draws it.
+		protected static Transform Surface(GameObject zone)
+		{
+			return zone.transform.GetComponentInChildren<WaterVolume>(true).m_waterSurface.transform;
+		}
+
+		// A pit inland, 5 m below sea level, and optionally a channel to it from the sea, 3 m below.
+		protected static void DigPit(bool channel = false)
+		{
+			TerrainComp.Level(10, -3, 16, 3, 25f);
+			if (channel)
+				TerrainComp.Level(-8, 0, 9, 0, 27f);
 		}
 
 		protected void Unload(int zx, int zz)
@@ -48,8 +62,8 @@ namespace DryPits.Tests
 			zones.Remove(new Vector2s(zx, zz));
 		}
 
-		// The liquid level that the game sees at a point 1 m above the given height.
-		protected static float LiquidAt(float x, float z, float y = 20f)
+		// The liquid level that the game sees at a point.
+		protected static float LiquidAt(float x, float z, float y = 26f)
 		{
 			return Floating.GetLiquidLevel(new Vector3(x, y, z));
 		}
