@@ -19,14 +19,21 @@ namespace DryPits.Example
 			Host.Frames(10);
 			Console.WriteLine("pit dug at 10..16, -3..3: liquid level " + Level(pit));
 
-			// A channel from the sea to the pit, 3 m below sea level.
-			TerrainComp.Level(-8, 0, 9, 0, 27f);
-			for (int second = 1; second <= 30; second++)
+			// A channel 3 m wide from the sea to the pit, 3 m below sea level.
+			TerrainComp.Level(-8, -1, 9, 1, 27f);
+			for (int second = 1; second <= 60; second++)
 			{
 				Host.Frames(10);
-				if (second % 3 == 0)
+				if (second % 6 == 0)
 					Console.WriteLine("channel open " + second + " s: liquid level in the pit " + Level(pit));
 			}
+
+			// The player stands at the pit, opens the console and types the command.
+			GameObject player = new GameObject("Player");
+			player.transform.position = pit;
+			Player.m_localPlayer = player.AddComponent<Player>();
+			Terminal.InitTerminal();
+			new Terminal().TryRunCommand("drypits");
 		}
 
 		// The liquid level that the game sees; far below everything means dry.

@@ -17,7 +17,7 @@ namespace DryPits.Tests
 		readonly TextWriter console = Console.Out;
 		readonly StringWriter output = new StringWriter();
 		readonly List<Vector2s> zones = new List<Vector2s>();
-		protected readonly GameObject loader;
+		protected GameObject loader;
 		protected GameObject scene;
 
 		protected HostedTest()
