@@ -7,7 +7,10 @@ using UnityEngine;
 
 public class Terminal
 {
+	// Read by the plugin through reflection.
+#pragma warning disable CS0414
 	static bool m_terminalInitialized;
+#pragma warning restore CS0414
 	static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
 	public delegate void ConsoleEvent(ConsoleEventArgs args);
