@@ -40,6 +40,11 @@ namespace DryPits.Tests
 
 			Assert.Equal(3f, page.Depth[100]);
 			Assert.Equal(0f, page.Depth[200]);
+
+			// Ground raised to just above sea level is no pit any more and keeps no water.
+			ground[100] = 0.001f;
+			grid.UpdateGround(0, 0, ground, original, true);
+			Assert.Equal(0f, page.Depth[100]);
 		}
 
 		[Fact]
